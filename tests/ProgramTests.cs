@@ -101,7 +101,8 @@ namespace tests
             File.WriteAllBytes(Path.Combine(dir, "short.bin"), short_data);
             File.WriteAllBytes(Path.Combine(dir, "long.bin"), long_data);
 
-            runProgram(dir, "64kfix", "short.bin", "long.bin");
+            // short.bin is named twice: the second pass must find it closed and leave it as it is.
+            runProgram(dir, "64kfix", "short.bin", "short.bin", "long.bin");
 
             Assert.Equal(short_data.Concat(new byte[65536 - 1000]), File.ReadAllBytes(Path.Combine(dir, "short.bin")));
             Assert.Equal(long_data.Take(65536), File.ReadAllBytes(Path.Combine(dir, "long.bin")));

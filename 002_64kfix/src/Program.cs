@@ -19,6 +19,7 @@ namespace _64kfix
                 File.Delete(args[i]);
                 f = File.OpenWrite(args[i]);
                 f.Write(barr, 0, barr.Length);
+                f.Close();
             }
         }
     }

@@ -112,12 +112,12 @@ namespace link_app_loader
                     port.PortName = port_names[i];
                     port.BaudRate = 921600;
                     port.Open();
+                    port_is_open = true;
 
                     portWriteByte(CMD_NEW_CMD);
                     portWriteByte(CMD_TEST);
                     // A short timeout keeps probing fast on ports with nothing attached.
                     port.ReadTimeout = 100;
-                    port_is_open = true;
                     byte resp = (byte)port.ReadByte();
 
                     if (resp != CMD_OK) throw new Exception("no response from " + port_names[i]);
