@@ -48,9 +48,7 @@ namespace _32x_to_bin
 
 		static string[] getFileList()
 		{
-            string[] files = Directory.GetFiles(@"./");
-		    
-            return files;
+            return Directory.GetFiles(@"./");
         }
 		
 		static byte[] rom32xToBin(byte[] data)

@@ -74,8 +74,7 @@ namespace smd_bin_converter
 
         static string[] getFileList()
         {
-            string[] fileList = Directory.GetFiles("./");
-            return fileList;
+            return Directory.GetFiles("./");
         }
 
         static byte[] smdToBin(byte[] data, string name)
